@@ -1,5 +1,4 @@
 using System; using System.IO; using System.Linq; using System.Threading;
-using System.Collections.Generic;
 using System.Security.Cryptography;
 using System.Web.Script.Serialization;
 using Xunit;
@@ -22,6 +21,7 @@ public class Tests {
     p.Add(2); Assert.Null(p.Problem); Assert.Equal(1, p.Done);
     p.Cancel = true; Assert.Throws<Cancelled>(() => p.Add(0));
   }
+
   static string Hex(byte[] b) { return BitConverter.ToString(SHA256.Create().ComputeHash(b)).Replace("-", "").ToLowerInvariant(); }
 
   // A file of two chunks in a subfolder, an empty file and a launcher entry, served from a folder.
