@@ -11,7 +11,7 @@ static class Lzma {
     int props = src[0]; if (props >= 9 * 5 * 5) throw new InvalidDataException("lzma props");
     // props = (pb*5 + lp)*9 + lc, so 93 gives lc=3, lp=0, pb=2.
     int lc = props % 9; props /= 9; int lp = props % 5; int pb = props / 5;
-    uint /*dictSize*/ _ = BitConverter.ToUInt32(src, 1);
+    uint dictSize = BitConverter.ToUInt32(src, 1);
     var b = new byte[outSize];
     if (outSize == 0) return b;
     var rc = new Rc(src, 13);
@@ -74,15 +74,15 @@ static class Lzma {
           len = lenDec.Decode(rc, pos);
           state = state < 7 ? 7 : 10;
           int lenState = len < 3 ? len : 3;
-          int posSlotV = rc.Tree(posSlot, lenState << 6, 6);
-          if (posSlotV < 4) {
-            d1 = (uint)posSlotV;
+          int slot = rc.Tree(posSlot, lenState << 6, 6);
+          if (slot < 4) {
+            d1 = (uint)slot;
           } else {
-            int n = (posSlotV >> 1) - 1;
+            int n = (slot >> 1) - 1;
             // Slot 9 gives n=3 and base 3<<3=24, so 24-31 before the low bits.
-            uint dist = (uint)((2 | (posSlotV & 1)) << n);
-            if (posSlotV < kEndPosModelIndex) {
-              dist += (uint)rc.Reverse(specPos, (int)dist - posSlotV, n);
+            uint dist = (uint)((2 | (slot & 1)) << n);
+            if (slot < kEndPosModelIndex) {
+              dist += (uint)rc.Reverse(specPos, (int)dist - slot, n);
             } else {
               dist += rc.Direct(n - kNumAlignBits) << kNumAlignBits;
               dist += (uint)rc.Reverse(align, 0, kNumAlignBits);
@@ -98,8 +98,8 @@ static class Lzma {
         if (o + len > outSize) throw new InvalidDataException("lzma overrun");
         // A distance of d1 copies from d1+1 bytes back; when len exceeds d1+1 the copy reads bytes
         // it just wrote, which repeats a short run (d1=0, len=5 writes one byte five times).
-        long src2 = o - d1 - 1;
-        for (int i = 0; i < len; i++) b[o++] = b[src2 + i];
+        long from = o - d1 - 1;
+        for (int i = 0; i < len; i++) b[o++] = b[from + i];
       }
     }
     if (o != outSize) throw new InvalidDataException("lzma short");
