@@ -37,7 +37,7 @@ namespace Aoe4Alerts {
     /// Problem, and a set Cancel throws Cancelled to unwind the caller.
     /// </summary>
     public void Add(long n) {
-      System.Threading.Interlocked.Add(ref Done, n);
+      Interlocked.Add(ref Done, n);
       if (n > 0) Problem = null;
       if (Cancel) throw new Cancelled();
     }
